@@ -276,7 +276,7 @@ internal sealed class HubControl
 internal static class NativeHost
 {
     private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
-    private const string Origin = "chrome-extension://EXTENSION_ID_PLACEHOLDER/";
+    private const string Origin = "chrome-extension://eeofpmfdnnjnnjfmachiahcfmobmkfjf/";
 
     private static byte[] Read(Stream input, int count)
     {
