@@ -6,9 +6,7 @@ chrome.runtime.onMessage.addListener((request, sender, sendResponse) => {
     return false;
   // The host refuses any key but "action", and exits without a reply on a request that it refuses.
   chrome.runtime.sendNativeMessage("com.zenretia.ghub_control", { action: request.action }, (reply) => {
-    sendResponse(reply
-      ? { state: reply.state, message: reply.message }
-      : { state: "error", message: chrome.runtime.lastError && chrome.runtime.lastError.message });
+    sendResponse(reply || { state: "error", message: chrome.runtime.lastError && chrome.runtime.lastError.message });
   });
   return true;
 });
