@@ -36,10 +36,14 @@ public sealed class HostTests
         }
     }
 
+    private static Dictionary<string, object> Manifest(string file)
+    {
+        return Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(Package, file)));
+    }
+
     private static string Origin()
     {
-        var manifest = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(Package, "host.json")));
-        return (string)((System.Collections.IList)manifest["allowed_origins"])[0];
+        return (string)((System.Collections.IList)Manifest("host.json")["allowed_origins"])[0];
     }
 
     private static byte[] Frame(int length, string request)
@@ -68,8 +72,7 @@ public sealed class HostTests
     public void ExtensionKeyGivesTheAllowedOrigin()
     {
         // Chrome and Edge name an extension after the SHA-256 of its key: 32 hex digits written as a to p.
-        var manifest = Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(Package, "Extension", "manifest.json")));
-        byte[] hash = SHA256.Create().ComputeHash(Convert.FromBase64String((string)manifest["key"]));
+        byte[] hash = SHA256.Create().ComputeHash(Convert.FromBase64String((string)Manifest("Extension/manifest.json")["key"]));
         StringBuilder id = new StringBuilder();
         for (int index = 0; index < 16; index++)
             id.Append((char)('a' + (hash[index] >> 4))).Append((char)('a' + (hash[index] & 15)));

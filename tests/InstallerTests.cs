@@ -19,9 +19,9 @@ public sealed class InstallerTests : IDisposable
             Directory.Delete(home, true);
     }
 
-    private string Folder(string data = "data")
+    private string Folder()
     {
-        return Path.Combine(home, data, "ZenreTia", "GHubControl");
+        return Path.Combine(home, "data", "ZenreTia", "GHubControl");
     }
 
     private int Install(string arguments, string package = null, string data = "data")
