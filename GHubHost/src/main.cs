@@ -62,7 +62,7 @@ internal sealed class WindowsHub : IHub
                         continue;
                     // Reading Handle opens the process now, so the exit and module checks below
                     // refer to this same instance even if it ends meanwhile.
-                    IntPtr handle = candidate.Handle;
+                    _ = candidate.Handle;
                     if (candidate.HasExited ||
                         !string.Equals(candidate.MainModule.FileName, Exe(role), StringComparison.OrdinalIgnoreCase))
                         continue;
